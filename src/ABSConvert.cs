@@ -124,6 +124,10 @@ namespace ABSConvert
                             {
                                 WriteProperties(ductFittingObj, sw);
                             }
+                            else if (ductFlexObj != null)
+                            {
+                                WriteProperties(ductFlexObj, sw);
+                            }
 
                             // This chain is checked on its own, separate from the duct chain.
                             // MultiViewPart is tested last, so a part that is also a pipe or pipe
@@ -220,8 +224,8 @@ namespace ABSConvert
             foreach (ConnectionComponentMember CCM in CCMC)
             {
                 // Total now acts as a running position over all connectors, curve ones included.
-                // It is incremented before use, so the first connector passes 1 as the layout node
-                // index.
+                // It is incremented before use, so Total - 1 is the connector's layout node index,
+                // counted from 0.
                 Total++;
 
                 if (!CCM.IsCurveConnector)
@@ -246,7 +250,7 @@ namespace ABSConvert
                         strOutputText = strOutputText + "," + Vcalc.ToString();
 
                         // get the y-axis of the node's coordinate system
-                        Matrix3d matLocal = (memberObj as LayoutTool).GetLayoutNodeCoordinateSystem(Total);
+                        Matrix3d matLocal = (memberObj as LayoutTool).GetLayoutNodeCoordinateSystem(Total - 1);
                         Vector3d nodeXaxis = matLocal.CoordinateSystem3d.Yaxis;
                         strOutputText = strOutputText + "," + nodeXaxis.ToString();
                     }
