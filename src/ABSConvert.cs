@@ -507,6 +507,12 @@ namespace ABSConvert
 
             foreach (ConnectionComponentMember connect in connects)
             {
+                // collect the ids of the members connected at this connector
+                foreach (ObjectId connectedId in connect.GetConnectedMembers())
+                {
+                    objIds.Add(connectedId);
+                }
+
                 // Connector details go to the command line as a side effect of collecting ids.
                 mEditor.WriteMessage("\n\tConnection name: " + connect.Name);
                 mEditor.WriteMessage("\n\tConnection domain: " + connect.Domain.ToString());
