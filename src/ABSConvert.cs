@@ -360,8 +360,8 @@ namespace ABSConvert
                 // get selection set
                 PromptSelectionResult result = mEditor.GetSelection(pso, filter);
 
-                // Only Cancel gives null; other non-OK statuses go on to read result.Value.
-                if (result.Status == PromptStatus.Cancel)
+                // Any status but OK gives null, as result.Value is then null.
+                if (result.Status != PromptStatus.OK)
                 {
                     return null;
                 }
