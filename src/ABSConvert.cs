@@ -94,8 +94,8 @@ namespace ABSConvert
 
             foreach (ObjectId objPipe in arrOids)
             {
-                // A part that throws is skipped silently, and the rest of the selection is still
-                // written.
+                // A part that throws is skipped with a message, and the rest of the selection is
+                // still written.
                 try
                 {
                     // openErased is true, so ids of erased objects still open here instead of
@@ -149,7 +149,7 @@ namespace ABSConvert
                 }
                 catch (System.Exception ex)
                 {
-
+                    mEditor.WriteMessage("\nSkipped " + objPipe.ToString() + ": " + ex.Message);
                 }
             }
 
