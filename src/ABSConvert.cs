@@ -44,9 +44,8 @@ namespace ABSConvert
                 // select elements to be processed
                 ObjectId[] arrOidsAll = GetMemberObjects("\nSelect Objects to process: ");
 
-                // GetMemberObjects returns null on cancel, so reading Length then throws and the
-                // catch below aborts the transaction.
-                if (arrOidsAll.Length > 0)
+                // GetMemberObjects returns null on cancel, and then nothing is exported.
+                if (arrOidsAll != null && arrOidsAll.Length > 0)
                 {
                     ExportToCadFile(arrOidsAll);
                 }
@@ -57,8 +56,9 @@ namespace ABSConvert
             }
             catch (System.Exception ex)
             {
-                // Any failure ends the command quietly, with no message to the user.
+                // Any failure ends the command, and its message is shown to the user.
                 trans.Abort();
+                mEditor.WriteMessage("\n" + ex.Message);
             }
             finally
             {
