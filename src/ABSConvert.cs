@@ -467,8 +467,8 @@ namespace ABSConvert
                 // get entity
                 PromptEntityResult per = mEditor.GetEntity(peo);
 
-                // As in GetMemberObjects, only Cancel returns null.
-                if (per.Status == PromptStatus.Cancel)
+                // As in GetMemberObjects, any status but OK returns null.
+                if (per.Status != PromptStatus.OK)
                 {
                     return null;
                 }
