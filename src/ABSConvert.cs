@@ -310,7 +310,7 @@ namespace ABSConvert
                         tmpMember.Dispose();
                     }
 
-                    // Commit ends the transaction that also holds the member opened for write by
+                    // Commit ends the transaction that also holds the member opened by
                     // getMemberObject.
                     trans.Commit();
                     return;
@@ -484,7 +484,7 @@ namespace ABSConvert
                     OpenMode.ForWrite, false);
 
                 // open the entity
-                memberObj = (Member)mTransMgr.GetObject(objId, OpenMode.ForWrite, false);
+                memberObj = (Member)mTransMgr.GetObject(objId, OpenMode.ForRead, false);
             }
             catch (System.Exception ex)
             {
