@@ -382,7 +382,7 @@ namespace ABSConvert
         #region Show Connected from 21.3
 
         /// <summary>
-        /// The global name comes first and the local name second.
+        /// The group name comes first and the global name second.
         /// </summary>
         [Autodesk.AutoCAD.Runtime.CommandMethod("ShowConnectedParts", "ListConnectedParts", Autodesk.AutoCAD.Runtime.CommandFlags.Modal)]
         public void ListConnected()
