@@ -44,7 +44,7 @@ namespace ABSConvert
                 // select elements to be processed
                 ObjectId[] arrOidsAll = GetMemberObjects("\nSelect Objects to process: ");
 
-                // GetMemberObjects returns null on cancel, and then nothing is exported.
+                // GetMemberObjects returns null when nothing is selected, and then nothing is exported.
                 if (arrOidsAll != null && arrOidsAll.Length > 0)
                 {
                     ExportToCadFile(arrOidsAll);
