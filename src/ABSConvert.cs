@@ -92,7 +92,7 @@ namespace ABSConvert
             // create file
             StreamWriter sw = File.CreateText(filePath);
 
-            foreach (ObjectId objPipe in arrOids)
+            foreach (ObjectId partId in arrOids)
             {
                 // A part that throws is skipped with a message, and the rest of the selection is
                 // still written.
@@ -100,7 +100,7 @@ namespace ABSConvert
                 {
                     // openErased is true, so ids of erased objects still open here instead of
                     // throwing.
-                    Member memberObj = (Member)mTransMgr.GetObject(objPipe, OpenMode.ForRead, true);
+                    Member memberObj = (Member)mTransMgr.GetObject(partId, OpenMode.ForRead, true);
 
                     if (memberObj != null)
                     {
@@ -149,7 +149,7 @@ namespace ABSConvert
                 }
                 catch (System.Exception ex)
                 {
-                    mEditor.WriteMessage("\nSkipped " + objPipe.ToString() + ": " + ex.Message);
+                    mEditor.WriteMessage("\nSkipped " + partId.ToString() + ": " + ex.Message);
                 }
             }
 
