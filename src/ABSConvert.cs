@@ -251,8 +251,8 @@ namespace ABSConvert
 
                         // get the y-axis of the node's coordinate system
                         Matrix3d matLocal = (memberObj as LayoutTool).GetLayoutNodeCoordinateSystem(Total - 1);
-                        Vector3d nodeXaxis = matLocal.CoordinateSystem3d.Yaxis;
-                        strOutputText = strOutputText + "," + nodeXaxis.ToString();
+                        Vector3d nodeYaxis = matLocal.CoordinateSystem3d.Yaxis;
+                        strOutputText = strOutputText + "," + nodeYaxis.ToString();
                     }
                 }
             }
