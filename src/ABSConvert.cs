@@ -246,8 +246,8 @@ namespace ABSConvert
                         strOutputText = strOutputText + "," + CCM.Point.ToString();
 
                         // get the connectors point direction attribute
-                        Vector3d Vcalc = memberObj.GetLayoutNodeDirectionAtPoint(CCM.Point);
-                        strOutputText = strOutputText + "," + Vcalc.ToString();
+                        Vector3d nodeDirection = memberObj.GetLayoutNodeDirectionAtPoint(CCM.Point);
+                        strOutputText = strOutputText + "," + nodeDirection.ToString();
 
                         // get the y-axis of the node's coordinate system
                         Matrix3d matLocal = (memberObj as LayoutTool).GetLayoutNodeCoordinateSystem(Total - 1);
@@ -518,7 +518,7 @@ namespace ABSConvert
                 mEditor.WriteMessage("\n\tConnection domain: " + connect.Domain.ToString());
                 mEditor.WriteMessage("\n\tConnection style id: " + connect.StyleId.ToString());
                 mEditor.WriteMessage("\n\tConnection type: " + connect.ConnectionType.ToString());
-                Vector3d tempV = member.GetLayoutNodeDirectionAtPoint(connect.Point);
+                Vector3d nodeDirection = member.GetLayoutNodeDirectionAtPoint(connect.Point);
                 // Multi-view parts report direction from the connector itself; other members use
                 // the layout node direction at the connector point, which is computed for every
                 // connector either way.
@@ -528,7 +528,7 @@ namespace ABSConvert
                 }
                 else
                 {
-                    mEditor.WriteMessage("\n\tDirection: " + tempV.ToString());
+                    mEditor.WriteMessage("\n\tDirection: " + nodeDirection.ToString());
                 }
                 mEditor.WriteMessage("\n\tFlow type: " + connect.FlowType.ToString());
                 mEditor.WriteMessage("\n\tGender: " + connect.Gender.ToString());
