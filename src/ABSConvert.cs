@@ -250,7 +250,7 @@ namespace ABSConvert
                         strOutputText = strOutputText + "," + nodeDirection.ToString();
 
                         // get the y-axis of the node's coordinate system
-                        Matrix3d matLocal = (memberObj as LayoutTool).GetLayoutNodeCoordinateSystem(Total - 1);
+                        Matrix3d matLocal = memberObj.GetLayoutNodeCoordinateSystem(Total - 1);
                         Vector3d nodeYaxis = matLocal.CoordinateSystem3d.Yaxis;
                         strOutputText = strOutputText + "," + nodeYaxis.ToString();
                     }
@@ -522,7 +522,7 @@ namespace ABSConvert
                 // Multi-view parts report direction from the connector itself; other members use
                 // the layout node direction at the connector point, which is computed for every
                 // connector either way.
-                if (member as MultiViewPart != null)
+                if (member is MultiViewPart)
                 {
                     mEditor.WriteMessage("\n\tDirection: " + connect.Direction.ToString());
                 }
