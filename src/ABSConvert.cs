@@ -200,7 +200,7 @@ namespace ABSConvert
             SystemDefinition systemObj = (SystemDefinition)mTransMgr.GetObject(systemId, OpenMode.ForRead, true);
 
             // get system name
-            strOutputText = strOutputText + "," + systemObj.Name.ToString(); ;
+            strOutputText = strOutputText + "," + systemObj.Name.ToString();
 
             // get number of connectors connector (Do not count curve connector.)
             ConnectionComponentMemberCollection CCMC = memberObj.ConnectionComponentMembers;
