@@ -322,7 +322,7 @@ namespace ABSConvert
                     return;
                 }
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
                 trans.Abort();
             }
@@ -425,7 +425,7 @@ namespace ABSConvert
                     return;
                 }
             }
-            catch (SystemException ex)
+            catch (SystemException)
             {
                 trans.Abort();
             }
