@@ -73,8 +73,6 @@ namespace ABSConvert
         /// </summary>
         private void ExportToCadFile(ObjectId[] arrOids)
         {
-            string filePath = string.Empty;
-
             // get path for file save
             SaveFileDialog sdgPath = new SaveFileDialog();
 
@@ -87,7 +85,7 @@ namespace ABSConvert
                 return;
             }
 
-            filePath = sdgPath.FileName;
+            string filePath = sdgPath.FileName;
 
             // create file
             StreamWriter sw = File.CreateText(filePath);
